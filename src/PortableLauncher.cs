@@ -23,11 +23,11 @@ internal static class PortableLauncher
 
         try
         {
-            string localApplication = Environment.GetEnvironmentVariable("LOCALAPPDATA");
-            if (string.IsNullOrEmpty(localApplication) || !Path.IsPathRooted(localApplication) || !Directory.Exists(localApplication))
-                localApplication = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            if (string.IsNullOrEmpty(localApplication)) throw new IOException("Windows meldet keinen lokalen Benutzerordner.");
-            string root = Path.Combine(localApplication, "ZensatraSoftware", "MEILoeschen", "Portable");
+            string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
+            if (string.IsNullOrEmpty(localAppData) || !Path.IsPathRooted(localAppData) || !Directory.Exists(localAppData))
+                localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (string.IsNullOrEmpty(localAppData)) throw new IOException("Windows meldet keinen lokalen Benutzerordner.");
+            string root = Path.Combine(localAppData, "ZensatraSoftware", "MEILoeschen", "Portable");
             using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
             {
                 string fingerprint = Digest(payload);
@@ -49,7 +49,7 @@ internal static class PortableLauncher
                         start.UseShellExecute = false;
                         // The tool gets the same local folder the starter resolved, even when it
                         // fell back from a missing or unrooted variable.
-                        start.EnvironmentVariables["LOCALAPPDATA"] = localApplication;
+                        start.EnvironmentVariables["LOCALAPPDATA"] = localAppData;
                         using (Process.Start(start)) { }
                     }
                     finally { mutex.ReleaseMutex(); }

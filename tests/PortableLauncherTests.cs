@@ -67,11 +67,11 @@ public class MessageBoxJobs
 // Job 3 as a user runs it: the built launcher in its own process, under a new LOCALAPPDATA.
 public class StartJob
 {
-    static string Start(string localApplication)
+    static string Start(string localAppData)
     {
         string launcher = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PortableLauncher.exe");
         ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + launcher + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-        start.EnvironmentVariables["LOCALAPPDATA"] = localApplication;
+        start.EnvironmentVariables["LOCALAPPDATA"] = localAppData;
         using (Process process = Process.Start(start))
         {
             // A fault would leave an error box open, so the launcher is not waited for without end.
@@ -85,13 +85,13 @@ public class StartJob
     [Fact]
     public void StartUnpacksOnceAndStartsTheProgramEveryTime()
     {
-        string localApplication = Launcher.NewFolder();
-        string output = Start(localApplication);
-        string directory = Assert.Single(Directory.GetFileSystemEntries(Path.Combine(localApplication, "ZensatraSoftware", "MEILoeschen", "Portable")));
+        string localAppData = Launcher.NewFolder();
+        string output = Start(localAppData);
+        string directory = Assert.Single(Directory.GetFileSystemEntries(Path.Combine(localAppData, "ZensatraSoftware", "MEILoeschen", "Portable")));
         Assert.Matches("^[0-9A-F]{64}$", Path.GetFileName(directory));
-        Assert.Contains(directory + " LOCALAPPDATA=" + localApplication, output);
+        Assert.Contains(directory + " LOCALAPPDATA=" + localAppData, output);
         Assert.True(File.Exists(Path.Combine(directory, "OrdnerPapierkorb.exe")));
-        Assert.Equal(output, Start(localApplication));
+        Assert.Equal(output, Start(localAppData));
     }
 }
 
