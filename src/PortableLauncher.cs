@@ -17,8 +17,8 @@ internal static class PortableLauncher
     [STAThread]
     static int Main(string[] arguments)
     {
-        bool helpOnly = arguments.Length == 0 || (arguments.Length == 1 && (arguments[0] == "--help" || arguments[0] == "-h"));
-        if (!helpOnly) { MessageBox.Show("Unbekannte Parameter. Verwende --help.", AppName); return 2; }
+        bool knownArguments = arguments.Length == 0 || (arguments.Length == 1 && (arguments[0] == "--help" || arguments[0] == "-h"));
+        if (!knownArguments) { MessageBox.Show("Unbekannte Parameter. Verwende --help.", AppName); return 2; }
         if (arguments.Length == 1) { MessageBox.Show("Ohne Parameter öffnet sich die Ordnerauswahl.\n--help oder -h zeigt diese Hilfe.\nDie Ordnerbearbeitung wird in der Oberfläche bestätigt.", AppName); return 0; }
 
         try
