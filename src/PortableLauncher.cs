@@ -100,10 +100,8 @@ internal static class PortableLauncher
 
     static string Target(string root, string relative)
     {
-        string[] parts = relative.Split(Path.DirectorySeparatorChar);
-        for (int i = 0; i < parts.Length; i++)
+        foreach (string part in relative.Split(Path.DirectorySeparatorChar))
         {
-            string part = parts[i];
             // Windows drops trailing dots and spaces from names, so such a part could land on a
             // different file than the one checked later.
             if (string.IsNullOrEmpty(part) || part.EndsWith(".", StringComparison.Ordinal) || part.EndsWith(" ", StringComparison.Ordinal) || part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
